@@ -12,7 +12,7 @@ namespace ADODB
     [ComImport, DefaultMember("Value"), TypeIdentifier, Guid("00000569-0000-0010-8000-00AA006D2EA4")]
     public interface Field : ADODB.Field20, ADODB._ADO
     {
-        object Value { [DispId(0)] [return: MarshalAs(UnmanagedType.Struct)] get; [DispId(0)] [param: In, MarshalAs(UnmanagedType.Struct)] set; }
+        dynamic Value { [DispId(0)] [return: MarshalAs(UnmanagedType.Struct)] get; [DispId(0)] [param: In, MarshalAs(UnmanagedType.Struct)] set; }
 
         int ActualSize { [DispId(0x455)] get; }
     }

@@ -15,13 +15,13 @@ namespace codataLib
     {
         [return: MarshalAs(UnmanagedType.Struct)]
         [DispId(5)]
-        object executeScalar([In, MarshalAs(UnmanagedType.BStr)] string commandText);
+        dynamic executeScalar([In, MarshalAs(UnmanagedType.BStr)] string commandText);
         [return: MarshalAs(UnmanagedType.IDispatch)]
         [DispId(3)]
-        object executeReader([In, MarshalAs(UnmanagedType.BStr)] string commandText, [In, Optional, Out, MarshalAs(UnmanagedType.Struct)] ref object affected);
+        dynamic executeReader([In, MarshalAs(UnmanagedType.BStr)] string commandText, [In, Optional, Out, MarshalAs(UnmanagedType.Struct)] ref object affected);
         [return: MarshalAs(UnmanagedType.IDispatch)]
         [DispId(7)]
-        object executeQuery([In, MarshalAs(UnmanagedType.BStr)] string commandText, [In, Optional, Out, MarshalAs(UnmanagedType.Struct)] ref object affected);
+        dynamic executeQuery([In, MarshalAs(UnmanagedType.BStr)] string commandText, [In, Optional, Out, MarshalAs(UnmanagedType.Struct)] ref object affected);
         [DispId(8)]
         void updateRecordset([In, MarshalAs(UnmanagedType.IDispatch)] object prs, [In] int flag);
         [return: MarshalAs(UnmanagedType.Struct)]

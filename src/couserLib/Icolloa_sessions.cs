@@ -14,5 +14,6 @@ namespace couserLib
         /// </summary>
         [DispId(4)]
         void notifyX([In, MarshalAs(UnmanagedType.BStr)] string uidList, [In, Optional, MarshalAs(UnmanagedType.BStr)] string message, [In, Optional] int count);
+        void close([In] int flag);
     }
 }

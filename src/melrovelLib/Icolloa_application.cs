@@ -18,7 +18,7 @@ namespace melrovelLib
         }
 
         [DispId(5)]
-        void load([In, MarshalAs(UnmanagedType.BStr)] string path, [In, MarshalAs(UnmanagedType.BStr)] string reserved);
+        void load([In, MarshalAs(UnmanagedType.BStr)] string path, [In, Optional, MarshalAs(UnmanagedType.BStr)] string reserved);
         /// <summary>
         /// get_objects and set_objects share DispId 3 as the getter and setter of one indexed
         /// property.
@@ -38,5 +38,13 @@ namespace melrovelLib
         /// </summary>
         [IndexerName("license")]
         string this[[MarshalAs(UnmanagedType.BStr)] string name] { [DispId(2)] [return: MarshalAs(UnmanagedType.BStr)] get; }
+        void setOption([In, MarshalAs(UnmanagedType.BStr)] string name, [In, MarshalAs(UnmanagedType.Struct)] object value);
+        [return: MarshalAs(UnmanagedType.IDispatch)]
+        object getFactory([In, MarshalAs(UnmanagedType.BStr)] string name);
+        /// <summary>
+        /// The loaded configuration; its sDingTalkConfiguration is "" when the configuration does
+        /// not set it.
+        /// </summary>
+        dynamic configuration { [return: MarshalAs(UnmanagedType.IDispatch)] get; }
     }
 }

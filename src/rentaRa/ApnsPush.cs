@@ -17,6 +17,7 @@ namespace rentaRa
         /// </summary>
         private bool bSandbox;
         NotificationService service;
+        Notification notificationKept;
         public apnsPush()
         {
             this.init();
@@ -42,6 +43,25 @@ namespace rentaRa
                 return "succeeded";
             }
             else return "failed";
+        }
+        /// <summary>
+        /// Builds a notification that only sets the badge, for token or, when token is null, for
+        /// sDeviceToken; keeps it for sendNotif and returns its payload. iIdentifier is the
+        /// caller's number for the notification and is not sent.
+        /// </summary>
+        public string generatePushBadgeNotification(int iBadge, string token, int iIdentifier)
+        {
+            notificationKept = new Notification(token ?? sDeviceToken);
+            notificationKept.Payload.Badge = iBadge;
+            return notificationKept.Payload.ToJson();
+        }
+        /// <summary>
+        /// Queues the notification that generatePushBadgeNotification kept; false when it has no
+        /// device token or is refused.
+        /// </summary>
+        public bool sendNotif()
+        {
+            return notificationKept.DeviceToken != null && service.QueueNotification(notificationKept);
         }
         #region
         /// <summary>

@@ -29,7 +29,7 @@ namespace rentaRa
         private Icolloa_dbs oDbs;
         private Icolloa_utility oUtil;
         private Icolloa_form oForm;
-        private Icolloa_session oSession;
+        private Icolloa_sessions oSession;
 
         private System.ComponentModel.IContainer components;
 
@@ -70,7 +70,7 @@ namespace rentaRa
                     oDbs = oApp.getFactory("melrovel_dbs") as Icolloa_dbs;
                     oUtil = oApp.getFactory("melrovel_utility") as Icolloa_utility;
                     oForm = oApp.getFactory("melrovel_form") as Icolloa_form;
-                    oSession = oApp.getFactory("melrovel_session") as Icolloa_session;
+                    oSession = oApp.getFactory("melrovel_session") as Icolloa_sessions;
 
                     this.sDingTalkConfiguration = oApp.configuration.sDingTalkConfiguration;
 
@@ -101,6 +101,8 @@ namespace rentaRa
                             iLastMessageSidOfApns = iMax;
                     }
                     bServiceRunning = true;
+                    tRunXThread = new Thread(new ThreadStart(runX));
+                    tRunXThread.Start();
 
                     if (this.sDingTalkConfiguration.Length > 0)
                         dingTalkPush();
@@ -275,12 +277,12 @@ namespace rentaRa
                         }
                         oJMessage.Send(sUserEmailSmtp, false);
                         oDbs.executeNonQuery("update messageX set outStatusX=1,outErrorInfo=NULL where sid = " + rsMessageX.Fields["sid"].Value);
-                        EventLog.WriteEntry(sRentaRaName, "[" + rsMessageX.Fields["senderSource"].Value + "] sent an email of " + rsMessageX.Fields["subject"].Value, EventLogEntryType.Information);
+                        System.Diagnostics.EventLog.WriteEntry(sRentaRaName, "[" + rsMessageX.Fields["senderSource"].Value + "] sent an email of " + rsMessageX.Fields["subject"].Value, EventLogEntryType.Information);
                     }
                     catch (System.Exception e)
                     {
                         oDbs.executeNonQuery("update messageX set outStatusX=-1,outErrorInfo=\"" + (DateTime.Now + " " + e.Message).Replace("\"", "\"\"") + "\" where sid = " + rsMessageX.Fields["sid"].Value);
-                        EventLog.WriteEntry(sRentaRaName, "[" + rsMessageX.Fields["senderSource"].Value + "] email#" + rsMessageX.Fields["sid"].Value + " failed to send. " + e.Message + e.StackTrace, EventLogEntryType.Error);
+                        System.Diagnostics.EventLog.WriteEntry(sRentaRaName, "[" + rsMessageX.Fields["senderSource"].Value + "] email#" + rsMessageX.Fields["sid"].Value + " failed to send. " + e.Message + e.StackTrace, EventLogEntryType.Error);
                     }
                     oJMessage.Close();
                     oJMessage = null;
@@ -295,8 +297,8 @@ namespace rentaRa
         {
             string sFull = Path.GetFullPath(sPath);
             string sBase = Path.GetFullPath(sFolder);
-            if (!sBase.EndsWith("\\"))
-                sBase += "\\";
+            if (!sBase.EndsWith(Path.DirectorySeparatorChar.ToString()))
+                sBase += Path.DirectorySeparatorChar;
             return sFull.StartsWith(sBase, StringComparison.OrdinalIgnoreCase) && sFull.Length > sBase.Length;
         }
 
@@ -498,7 +500,7 @@ namespace rentaRa
                                                 {
                                                     break;
                                                 }
-                                                if (oJPop.GetMessageUID(iCount) == aEmailLastOfUser[iLoop].sLastMid)
+                                                if (oJPop.GetMessageUID(iCount).Equals(aEmailLastOfUser[iLoop].sLastMid))
                                                 {
                                                     break;//to equal.
                                                 }
@@ -521,7 +523,7 @@ namespace rentaRa
                                             Message oJMessage = null;
                                             oJMessage = oJPop.Messages[i];
                                             this.receiveEmailOne(ref oJMessage, oJPop.GetMessageUID(i), ref rsMessageX, iReceiverUid, sYearNow, sMonthNow);
-                                            EventLog.WriteEntry(sRentaRaName, "[" + sReceiverName + "] received an email of " + rsMessageX.Fields["subject"].Value, EventLogEntryType.Information);
+                                            System.Diagnostics.EventLog.WriteEntry(sRentaRaName, "[" + sReceiverName + "] received an email of " + rsMessageX.Fields["subject"].Value, EventLogEntryType.Information);
                                         }
                                         aEmailLastOfUser[iLoop].iLastCount = i - 1;
                                     }
@@ -657,6 +659,78 @@ namespace rentaRa
             {
                 oDbs.executeNonQuery("update taskX set " + sSqlPlus + "overTimeActions=null,overTimeNext=null where sid=" + rsTaskX.Fields["sid"].Value);
             }
+        }
+
+        private void runX()
+        {
+            cEmailLastOfUser[] aEmailLastOfUser = new cEmailLastOfUser[nMaxUsersOfOutEmail];
+            for (int iLoop = 0; iLoop < nMaxUsersOfOutEmail; iLoop++)
+            {
+                aEmailLastOfUser[iLoop] = new cEmailLastOfUser();
+                aEmailLastOfUser[iLoop].init();
+            }
+            Action[] aRounds = new Action[] {
+                sendEmail,
+                () => receiveEmail(ref aEmailLastOfUser),
+                () => { if (oUtil["smsUrlTemplate"].Length > 0) sendSms(oUtil["smsUrlTemplate"], oUtil["smsReturnSuccess"], Convert.ToInt32(oUtil["smsLenCompare"])); },
+                removeActionsForOvertime,
+                pushToApns };
+            while (bServiceRunning)
+            {
+                foreach (Action aRound in aRounds)
+                {
+                    try
+                    {
+                        aRound();
+                    }
+                    catch (System.Exception ex)
+                    {
+                        EventLog.WriteEntry(sRentaRaName, ex.Message + ex.StackTrace, EventLogEntryType.Error);
+                    }
+                }
+                Thread.Sleep(3000);
+            }
+        }
+
+        private void removeActionsForOvertime()
+        {
+            Recordset rsTaskX = oDbs.executeQuery("select sid,alertTime,overTimeActions,overTimeNext from taskX where overTimeActions is not NULL and overTimeNext is not NULL");
+            while (!(rsTaskX.EOF))
+            {
+                if (rsTaskX.Fields["overTimeNext"].Value <= oUtil.now())
+                {
+                    String[] aActions = Convert.ToString(rsTaskX.Fields["overTimeActions"].Value).Split(new String[] { "],[" }, StringSplitOptions.None);
+                    removeActionForOvertime(ref aActions, ref rsTaskX, "");
+                }
+                rsTaskX.MoveNext();
+            }
+            rsTaskX.Close();
+            rsTaskX = null;
+        }
+
+        private void pushToApns()
+        {
+            System.Collections.Generic.Dictionary<String, int> aBadges = new System.Collections.Generic.Dictionary<String, int>();
+            Recordset rsMessageX = oDbs.executeQuery("select sid,contentX,tempA,outStatusX from messageX where modello='push2Apns' and tempA is not NULL order by sid");
+            while (!(rsMessageX.EOF))
+            {
+                int iSid = rsMessageX.Fields["sid"].Value;
+                if (iSid > iLastMessageSidOfApns)
+                {
+                    String sToken = rsMessageX.Fields["tempA"].Value;
+                    int iBadge;
+                    aBadges.TryGetValue(sToken, out iBadge);
+                    aBadges[sToken] = ++iBadge;
+                    String sResult = oApnsPush.sendNotice(sToken, Convert.ToString(rsMessageX.Fields["contentX"].Value), iBadge);
+                    rsMessageX.Fields["tempA"].Value = null;
+                    rsMessageX.Fields["outStatusX"].Value = (sResult == "succeeded" ? 1 : -1);
+                    oDbs.updateRecordset(rsMessageX, 1);
+                    iLastMessageSidOfApns = iSid;
+                }
+                rsMessageX.MoveNext();
+            }
+            rsMessageX.Close();
+            rsMessageX = null;
         }
 
         private void dingTalkPush()
