@@ -43,7 +43,6 @@ namespace rentaRa.Tests
                 }
             }))
             {
-                int closedPort = new LineServer(0, (reader, say) => { }).Port;
                 ServiceFolder office = new ServiceFolder();
                 Directory.CreateDirectory(Path.Combine(office.Folder, "data", "files", "2026", "12"));
                 File.WriteAllText(Path.Combine(office.Folder, "data", "files", "2026", "12", "f1.txt"), "the report");
