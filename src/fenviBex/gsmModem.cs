@@ -25,26 +25,26 @@ namespace fenviBex
             try
             {
                 portOpen("COM" + iPortNum, iBaudRate);
-                // Recipients are comma-separated; each gets its own submission, and only the last
-                // one's result is returned.
+                bFlag = true;
+                // Recipients are comma-separated; each gets its own submission, and true is
+                // returned only when all of them succeed.
                 foreach (string s in sReceiver.Split(','))
                 {
                     // Only a result of 1 (OK seen) counts as success; error, no carrier and
                     // timeout codes all become false.
-                    bFlag = singleSend(sCenterNum, s, sMsg) == 1 ? true : false;
+                    bFlag = singleSend(sCenterNum, s, sMsg) == 1 ? bFlag : false;
                     Thread.Sleep(iDelayTime);
                 }
             }
             catch (Exception e)
             {
+                bFlag = false;
             }
             finally
             {
                 portClose();
             }
 
-            
-            // If portOpen throws before any send, bFlag keeps its value from the previous call.
             return bFlag;
         }
         private string writeAtCommand(string sAtCommand)
@@ -107,8 +107,8 @@ namespace fenviBex
                     return iResult;
                 }
                 // Selects PDU mode (0) before the send command; the length and PDU below are in
-                // that format.
-                spPort.Write("at+cmgf=0\r");//设置短消息方式
+                // that format. Its reply is read here, so that its OK is not taken for the send's.
+                writeAtCommand("at+cmgf=0");//设置短消息方式
 
                 string sCommand = "at+cmgs=";
 
@@ -129,9 +129,9 @@ namespace fenviBex
                 spPort.Read(by, 0, by.Length);
                 string getA = Encoding.ASCII.GetString(by);
                 int bytes = 0;
-                // Polls up to five more seconds; IndexOf > 0 ignores a match at position 0, which
-                // the leading echo normally prevents.
-                while (bytes < 5)
+                // Reads and inspects the reply five more times, a second apart; IndexOf > 0 ignores
+                // a match at position 0, which the leading echo normally prevents.
+                while (bytes <= 5)
                 {
                     if (getA.IndexOf("OK\r\n") > 0)
                     {
@@ -158,7 +158,7 @@ namespace fenviBex
                     }
 
                 }
-                if (bytes >= 5)
+                if (bytes > 5)
                 {
                     // -3 means no OK, ERROR or NO CARRIER arrived within the polling window.
                     iResult = -3;

@@ -265,13 +265,19 @@ namespace rentaRa
                             while (iAttachementPos > 0)
                             {
                                 sAttachment = sAttachment.Substring(iAttachementPos + 5);
-                                String sFileFrom = oApp.path + "data\\files\\" + getValueByName(sAttachment, "file", "\"").Replace("%5c", "\\").Replace("%5C", "\\");
+                                String sFileFrom = oApp.path + "data\\files\\" + System.Web.HttpUtility.HtmlDecode(getValueByName(sAttachment, "file", "\"")).Replace("%5c", "\\").Replace("%5C", "\\");
                                 String sFileAttach = oApp.path + "data\\files\\" + System.Web.HttpUtility.UrlDecode( getValueByName(sAttachment, "name", "&"));
                                 if (!isInsideFolder(sFileFrom, oApp.path + "data\\files\\") || !isInsideFolder(sFileAttach, oApp.path + "data\\files\\"))
                                     throw new UnauthorizedAccessException("Attachment path is outside of the files folder.");
                                 File.Copy(sFileFrom, sFileAttach);
-                                oJMessage.AddAttachment(sFileAttach, false, null);
-                                File.Delete(sFileAttach);
+                                try
+                                {
+                                    oJMessage.AddAttachment(sFileAttach, false, null);
+                                }
+                                finally
+                                {
+                                    File.Delete(sFileAttach);
+                                }
                                 iAttachementPos = sAttachment.IndexOf("href=");
                             }
                         }
@@ -416,7 +422,7 @@ namespace rentaRa
                 String sAttachmentExt = (sAttachmentName.LastIndexOf(".") >= 0 ? sAttachmentName.Substring(sAttachmentName.LastIndexOf(".") + 1) : "dat");
                 String sAttachmentPath = sYearNow + "\\" + sMonthNow + "\\" + System.Guid.NewGuid().ToString() + "." + sAttachmentExt;
                 oAttachment.SaveToFile(oApp.path + "data\\files\\" + sAttachmentPath);
-                sAttachmentHref = sAttachmentHref + "<a href=\"../view/file.aspx?attachment=1&amp;name=" + System.Web.HttpUtility.UrlEncode(sAttachmentName) + "&amp;contentType=" + oJMessage.ContentType + "&amp;file=" + sAttachmentPath.Replace("\\", "%5C") + "\" target=_blank><IMG border=0 src=\"../images/fileExt/" + sAttachmentExt + ".gif\">" + sAttachmentName + "</a> (" + (Convert.ToInt32(oAttachment.Size / 1024) + 1) + "k)";
+                sAttachmentHref = sAttachmentHref + "<a href=\"../view/file.aspx?attachment=1&amp;name=" + System.Web.HttpUtility.UrlEncode(sAttachmentName) + "&amp;contentType=" + oAttachment.ContentType + "&amp;file=" + System.Web.HttpUtility.HtmlEncode(sAttachmentPath.Replace("\\", "%5C")) + "\" target=_blank><IMG border=0 src=\"../images/fileExt/" + System.Web.HttpUtility.HtmlEncode(sAttachmentExt) + ".gif\">" + System.Web.HttpUtility.HtmlEncode(sAttachmentName) + "</a> (" + (Convert.ToInt32(oAttachment.Size / 1024) + 1) + "k)";
             }
             rsMessageX.Fields["attachment"].Value = sAttachmentHref;
             rsMessageX.Fields["outStatusX"].Value = 1;
@@ -517,12 +523,13 @@ namespace rentaRa
                                     if (aEmailLastOfUser[iLoop].iLastCount != oJPop.Count)
                                     {
                                         iCount = 0;
-                                        int i = aEmailLastOfUser[iLoop].iLastCount + 1;
+                                        int i = Math.Min(aEmailLastOfUser[iLoop].iLastCount, oJPop.Count) + 1;
                                         for (; i <= oJPop.Count && iCount < 16; iCount++, i++)
                                         {
                                             Message oJMessage = null;
                                             oJMessage = oJPop.Messages[i];
                                             this.receiveEmailOne(ref oJMessage, oJPop.GetMessageUID(i), ref rsMessageX, iReceiverUid, sYearNow, sMonthNow);
+                                            aEmailLastOfUser[iLoop].iLastCount = i;
                                             System.Diagnostics.EventLog.WriteEntry(sRentaRaName, "[" + sReceiverName + "] received an email of " + rsMessageX.Fields["subject"].Value, EventLogEntryType.Information);
                                         }
                                         aEmailLastOfUser[iLoop].iLastCount = i - 1;
@@ -589,10 +596,17 @@ namespace rentaRa
                     {
                         System.Net.WebRequest request = System.Net.WebRequest.Create(sUrl);
                         System.Net.WebResponse response = request.GetResponse();
-                        System.IO.Stream receiveStream = response.GetResponseStream( );
-                        System.IO.StreamReader myReader = new System.IO.StreamReader( receiveStream, Encoding.Default );
-                        String sResult = myReader.ReadToEnd( ).Replace("\r\n","").TrimStart(' ');
-                        response.Close( );
+                        String sResult;
+                        try
+                        {
+                            System.IO.Stream receiveStream = response.GetResponseStream( );
+                            System.IO.StreamReader myReader = new System.IO.StreamReader( receiveStream, Encoding.Default );
+                            sResult = myReader.ReadToEnd( ).Replace("\r\n","").TrimStart(' ');
+                        }
+                        finally
+                        {
+                            response.Close( );
+                        }
                         if ((iLenCompare>0 && sResult.Length>=iLenCompare?sResult.Substring(0, iLenCompare):sResult) == sReturnSuccess)
                         {
                             oDbs.executeNonQuery("update messageX set outStatusX=1 where sid = " + rsMessageX.Fields["sid"].Value);
@@ -602,8 +616,9 @@ namespace rentaRa
                             oDbs.executeNonQuery("update messageX set outStatusX=-1,outErrorInfo=\"" + sResult.Replace("\"", "\"\"") + "\" where sid = " + rsMessageX.Fields["sid"].Value);
                         }
                     }
-                    catch (System.Exception)
+                    catch (System.Exception e)
                     {
+                        System.Diagnostics.EventLog.WriteEntry(sRentaRaName, "sms#" + rsMessageX.Fields["sid"].Value + " failed to send. " + e.Message, EventLogEntryType.Warning);
                     }
                 }
                 rsMessageX.MoveNext();

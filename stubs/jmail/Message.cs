@@ -187,6 +187,8 @@ namespace jmail
 
         public string Name { get { return Part.FileName; } }
 
+        public string ContentType { get { return Part.ContentType.MimeType; } }
+
         public int Size
         {
             get

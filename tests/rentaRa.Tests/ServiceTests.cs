@@ -83,24 +83,26 @@ namespace rentaRa.Tests
                 "From: alice@x.test\r\nTo: u@x.test\r\nSubject: first\r\nDate: Sat, 12 Dec 2026 10:00:00 +0000\r\nContent-Type: text/html; charset=utf-8\r\n\r\n<html><body><p>first</p></body></html>\r\n",
                 "From: bob@x.test\r\nTo: u@x.test\r\nCc: c@x.test\r\nSubject: =?utf-8?B?" + Convert.ToBase64String(Encoding.UTF8.GetBytes("日本語")) + "?=\r\nDate: Sat, 12 Dec 2026 10:05:00 +0000\r\n" +
                 "Content-Type: multipart/mixed; boundary=\"b1\"\r\n\r\n--b1\r\nContent-Type: text/html; charset=utf-8\r\n\r\n<html><body><p>second</p></body></html>\r\n" +
-                "--b1\r\nContent-Type: text/plain; name=notes.txt\r\nContent-Disposition: attachment; filename=notes.txt\r\nContent-Transfer-Encoding: base64\r\n\r\n" + Convert.ToBase64String(Encoding.UTF8.GetBytes("some notes")) + "\r\n--b1--\r\n",
+                "--b1\r\nContent-Type: text/plain; name=notes.txt\r\nContent-Disposition: attachment; filename=\"notes <v2>.txt\"\r\nContent-Transfer-Encoding: base64\r\n\r\n" + Convert.ToBase64String(Encoding.UTF8.GetBytes("some notes")) + "\r\n--b1--\r\n",
             };
+            int removed = 0, sessions = 0, failures = 0;
             using (new LineServer(110, (reader, say) =>
             {
+                sessions++;
                 Action<string> sayMultiline = text => { say("+OK"); foreach (string line in text.TrimEnd('\r', '\n').Split(new[] { "\r\n" }, StringSplitOptions.None)) say(line.StartsWith(".") ? "." + line : line); say("."); };
                 say("+OK ready");
                 for (string line; (line = reader.ReadLine()) != null;)
                 {
                     string[] words = line.Split(' ');
                     int index = words.Length > 1 && char.IsDigit(words[1][0]) ? int.Parse(words[1]) - 1 : -1;
-                    switch (words[0].ToUpperInvariant())
+                    lock (mailbox) switch (words[0].ToUpperInvariant())
                     {
                         case "CAPA": sayMultiline("USER\r\nUIDL\r\nTOP"); break;
                         case "STAT": say("+OK " + mailbox.Count + " " + mailbox.Sum(m => m.Length)); break;
                         case "LIST": sayMultiline(string.Join("\r\n", mailbox.Select((m, i) => (i + 1) + " " + m.Length))); break;
-                        case "UIDL": if (index >= 0) say("+OK " + (index + 1) + " uid-" + (index + 1)); else sayMultiline(string.Join("\r\n", mailbox.Select((m, i) => (i + 1) + " uid-" + (i + 1)))); break;
+                        case "UIDL": if (index >= 0) say("+OK " + (index + 1) + " uid-" + (index + 1 + removed)); else sayMultiline(string.Join("\r\n", mailbox.Select((m, i) => (i + 1) + " uid-" + (i + 1 + removed)))); break;
                         case "TOP": sayMultiline(mailbox[index].Substring(0, mailbox[index].IndexOf("\r\n\r\n") + 2)); break;
-                        case "RETR": sayMultiline(mailbox[index]); break;
+                        case "RETR": if (mailbox[index].Contains("fifth") && failures++ == 0) say("-ERR busy"); else sayMultiline(mailbox[index]); break;
                         case "QUIT": say("+OK bye"); return;
                         default: say("+OK"); break;
                     }
@@ -120,6 +122,21 @@ namespace rentaRa.Tests
                 Assert.Equal("plain<br>third<br>", rows[2][6]);
                 string file = ((string)rows[1][8]).Split(new[] { "file=" }, StringSplitOptions.None)[1].Split('"')[0].Replace("%5C", "/");
                 Assert.Equal("some notes", File.ReadAllText(Path.Combine(office.Folder, "data", "files", file)));
+                Assert.Contains(">notes &lt;v2&gt;.txt</a>", (string)rows[1][8]);
+
+                // Two mails are deleted on the server while the service runs, then two arrive, and the second fails once.
+                int seen = 0;
+                office.Run(40, () =>
+                {
+                    lock (mailbox)
+                    {
+                        if (removed == 0 && office.Log.Contains("Header of 3 messages got")) { mailbox.RemoveRange(0, 2); removed = 2; seen = sessions; }
+                        if (removed == 2 && mailbox.Count == 1 && sessions > seen + 1)
+                            mailbox.AddRange(new[] { "From: dan@x.test\r\nSubject: fourth\r\nDate: Sat, 12 Dec 2026 12:00:00 +0000\r\n\r\nfour\r\n", "From: dan@x.test\r\nSubject: fifth\r\nDate: Sat, 12 Dec 2026 12:05:00 +0000\r\n\r\nfive\r\n" });
+                    }
+                    return stored() >= 5;
+                });
+                Assert.Equal(new[] { "first", "日本語", "third", "fourth", "fifth" }, office.Rows("select subject from messageX order by sid").Select(r => r[0]));
             }
         }
 
