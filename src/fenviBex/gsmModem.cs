@@ -9,7 +9,7 @@ namespace fenviBex
     {
         private bool bFlag;
         private SerialPort spPort;
-        private string sNlength;
+        private string sPduLength;
         private int iTempLength;
         public gsmModem()
         {
@@ -71,10 +71,10 @@ namespace fenviBex
             else return "ERROR";
             return sCenterNum;
         }
-        private int portOpen(string iPortNum, int iBaudRate)
+        private int portOpen(string sPortName, int iBaudRate)
         {
             //初始化串口
-            spPort = new SerialPort(iPortNum, iBaudRate);
+            spPort = new SerialPort(sPortName, iBaudRate);
             spPort.ReadTimeout = 600;
             spPort.WriteTimeout = 600;
             // The port is opened freshly for every sendMessage call and closed in its finally
@@ -113,11 +113,11 @@ namespace fenviBex
                 string sCommand = "at+cmgs=";
 
                 spPort.Write(sCommand);
-                // decodedsms must run before sNlength is written, because it sets sNlength as a
+                // encodedSms must run before sPduLength is written, because it sets sPduLength as a
                 // side effect.
-                sCommand = decodedsms(sCenterNum, sReceiver, sMsg);
-                byte[] arrR = Encoding.ASCII.GetBytes(sNlength);
-                spPort.Write(arrR, 0, arrR.Length);
+                sCommand = encodedSms(sCenterNum, sReceiver, sMsg);
+                byte[] arrLength = Encoding.ASCII.GetBytes(sPduLength);
+                spPort.Write(arrLength, 0, arrLength.Length);
                 spPort.Write("\r");
                 byte[] arrCommand = Encoding.ASCII.GetBytes(sCommand);
                 spPort.Write(arrCommand, 0, arrCommand.Length);
@@ -125,25 +125,25 @@ namespace fenviBex
                 sCommand = "\x1A";
                 spPort.Write(sCommand);
                 Thread.Sleep(1000);
-                byte[] by = new byte[spPort.BytesToRead];
-                spPort.Read(by, 0, by.Length);
-                string getA = Encoding.ASCII.GetString(by);
-                int bytes = 0;
+                byte[] byteReply = new byte[spPort.BytesToRead];
+                spPort.Read(byteReply, 0, byteReply.Length);
+                string sReply = Encoding.ASCII.GetString(byteReply);
+                int iPolls = 0;
                 // Reads and inspects the reply five more times, a second apart; IndexOf > 0 ignores
                 // a match at position 0, which the leading echo normally prevents.
-                while (bytes <= 5)
+                while (iPolls <= 5)
                 {
-                    if (getA.IndexOf("OK\r\n") > 0)
+                    if (sReply.IndexOf("OK\r\n") > 0)
                     {
                         iResult = 1;
                         break;
                     }
-                    else if (getA.IndexOf("ERROR\r\n") > 0)
+                    else if (sReply.IndexOf("ERROR\r\n") > 0)
                     {
                         iResult = -1;
                         break;
                     }
-                    else if (getA.IndexOf("\r\nNO CARRIER\r\n") > 0)
+                    else if (sReply.IndexOf("\r\nNO CARRIER\r\n") > 0)
                     {
                         iResult = -2;
                         break;
@@ -151,14 +151,14 @@ namespace fenviBex
                     else
                     {
                         Thread.Sleep(1000);
-                        by = new byte[spPort.BytesToRead];
-                        spPort.Read(by, 0, by.Length);
-                        getA += Encoding.ASCII.GetString(by);
-                        bytes++;
+                        byteReply = new byte[spPort.BytesToRead];
+                        spPort.Read(byteReply, 0, byteReply.Length);
+                        sReply += Encoding.ASCII.GetString(byteReply);
+                        iPolls++;
                     }
 
                 }
-                if (bytes > 5)
+                if (iPolls > 5)
                 {
                     // -3 means no OK, ERROR or NO CARRIER arrived within the polling window.
                     iResult = -3;
@@ -214,7 +214,7 @@ namespace fenviBex
             hexResult = string.Format("{0:X2}", hexResult.Length / 2) + hexResult;
             return hexResult;
         }
-        private string decodedCenterNumber(string sCenterNum)
+        private string encodedCenterNumber(string sCenterNum)
         {
             string sfinalResult = null;
             // Numbers without the 86 prefix get it added; a string shorter than two characters
@@ -240,7 +240,7 @@ namespace fenviBex
             sfinalResult = string.Format("{0:X2}", sfinalResult.Length / 2) + sfinalResult;
             return sfinalResult;
         }
-        private string decodedNumber(string sReceiver)
+        private string encodedNumber(string sReceiver)
         {
             string sfinalResult = null;
             if (sReceiver.Substring(0, 2) != "86")
@@ -260,16 +260,16 @@ namespace fenviBex
             }
             return sfinalResult;
         }
-        private string decodedsms(string sCenterNum, string sReceiver, string sMsg)
+        private string encodedSms(string sCenterNum, string sReceiver, string sMsg)
         {
             // 0011 takes the SMSC from the modem, 0D is the 13-digit receiver length, 91 the
             // international type, 00 the protocol id, 0008 UCS-2 with a relative validity byte.
             // sCenterNum is not used.
-            string sfinalResult = string.Format("0011000D91{0}000800{1}", decodedNumber(sReceiver), pduEncoded(sMsg));
+            string sfinalResult = string.Format("0011000D91{0}000800{1}", encodedNumber(sReceiver), pduEncoded(sMsg));
 
             // The AT+CMGS length leaves out the leading "00" SMSC octet, e.g. 60 hex digits gives
             // "29".
-            sNlength = string.Format("{0:D2}", (sfinalResult.Length - 2) / 2);
+            sPduLength = string.Format("{0:D2}", (sfinalResult.Length - 2) / 2);
             return sfinalResult;
         }
     }
