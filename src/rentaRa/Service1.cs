@@ -243,19 +243,16 @@ namespace rentaRa
                         // 5 - lowest
                         oJMessage.HTMLBody = (rsMessageX.Fields["contentX"].ActualSize > 0 ? rsMessageX.Fields["contentX"].Value : "");
 
-                        string sReceiver;
                         string[] sReceivers;
                         int iLoop;
                         if (sOutReceiver != "")
                         {
-                            sReceiver = sOutReceiver;
-                            sReceivers = sReceiver.Split(',');
+                            sReceivers = sOutReceiver.Split(',');
                             for (iLoop = 0; iLoop < sReceivers.Length; iLoop++) { oJMessage.AddRecipient(sReceivers[iLoop], null, null); }
                         }
                         if (sOutCopyTo != "")
                         {
-                            sReceiver = sOutCopyTo;
-                            sReceivers = sReceiver.Split(',');
+                            sReceivers = sOutCopyTo.Split(',');
                             for (iLoop = 0; iLoop < sReceivers.Length; iLoop++) { oJMessage.AddRecipientCC(sReceivers[iLoop], null, null); }
                         }
                         if (rsMessageX.Fields["attachment"].ActualSize > 0)
@@ -422,7 +419,7 @@ namespace rentaRa
                 String sAttachmentExt = (sAttachmentName.LastIndexOf(".") >= 0 ? sAttachmentName.Substring(sAttachmentName.LastIndexOf(".") + 1) : "dat");
                 String sAttachmentPath = sYearNow + "\\" + sMonthNow + "\\" + System.Guid.NewGuid().ToString() + "." + sAttachmentExt;
                 oAttachment.SaveToFile(oApp.path + "data\\files\\" + sAttachmentPath);
-                sAttachmentHref = sAttachmentHref + "<a href=\"../view/file.aspx?attachment=1&amp;name=" + System.Web.HttpUtility.UrlEncode(sAttachmentName) + "&amp;contentType=" + oAttachment.ContentType + "&amp;file=" + System.Web.HttpUtility.HtmlEncode(sAttachmentPath.Replace("\\", "%5C")) + "\" target=_blank><IMG border=0 src=\"../images/fileExt/" + System.Web.HttpUtility.HtmlEncode(sAttachmentExt) + ".gif\">" + System.Web.HttpUtility.HtmlEncode(sAttachmentName) + "</a> (" + (Convert.ToInt32(oAttachment.Size / 1024) + 1) + "k)";
+                sAttachmentHref = sAttachmentHref + "<a href=\"../view/file.aspx?attachment=1&amp;name=" + System.Web.HttpUtility.UrlEncode(sAttachmentName) + "&amp;contentType=" + oAttachment.ContentType + "&amp;file=" + System.Web.HttpUtility.HtmlEncode(sAttachmentPath.Replace("\\", "%5C")) + "\" target=_blank><IMG border=0 src=\"../images/fileExt/" + System.Web.HttpUtility.HtmlEncode(sAttachmentExt) + ".gif\">" + System.Web.HttpUtility.HtmlEncode(sAttachmentName) + "</a> (" + (oAttachment.Size / 1024 + 1) + "k)";
             }
             rsMessageX.Fields["attachment"].Value = sAttachmentHref;
             rsMessageX.Fields["outStatusX"].Value = 1;
@@ -497,8 +494,7 @@ namespace rentaRa
                                         iCount = 1;
                                         for (; iCount <= oJPop.Count; iCount++)
                                         {
-                                            Message oJMessage = null;
-                                            oJMessage = oJPop.Messages[iCount];
+                                            Message oJMessage = oJPop.Messages[iCount];
                                             DateTime tMessageTime = this.getEmailDateByHeader(ref oJMessage);
                                             if (System.DateTime.Compare(tMessageTime, (DateTime)aEmailLastOfUser[iLoop].tLastTime) == 0)
                                             {
@@ -526,8 +522,7 @@ namespace rentaRa
                                         int i = Math.Min(aEmailLastOfUser[iLoop].iLastCount, oJPop.Count) + 1;
                                         for (; i <= oJPop.Count && iCount < 16; iCount++, i++)
                                         {
-                                            Message oJMessage = null;
-                                            oJMessage = oJPop.Messages[i];
+                                            Message oJMessage = oJPop.Messages[i];
                                             this.receiveEmailOne(ref oJMessage, oJPop.GetMessageUID(i), ref rsMessageX, iReceiverUid, sYearNow, sMonthNow);
                                             aEmailLastOfUser[iLoop].iLastCount = i;
                                             System.Diagnostics.EventLog.WriteEntry(sRentaRaName, "[" + sReceiverName + "] received an email of " + rsMessageX.Fields["subject"].Value, EventLogEntryType.Information);
@@ -590,7 +585,7 @@ namespace rentaRa
                 }
                 else
                 {
-                    String sUrl = Convert.ToString(sUrlTemplate).Replace("[!receiver]", Convert.ToString(rsMessageX.Fields["receiver"].Value));
+                    String sUrl = sUrlTemplate.Replace("[!receiver]", Convert.ToString(rsMessageX.Fields["receiver"].Value));
                     sUrl = sUrl.Replace("[!contentX]", System.Web.HttpUtility.UrlEncode(Convert.ToString(rsMessageX.Fields["contentX"].Value).Replace("<BR>", "\r\n")));
                     try
                     {
