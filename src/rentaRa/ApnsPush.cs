@@ -31,12 +31,12 @@ namespace rentaRa
             service.SendRetries = 5;
             service.ReconnectDelay = 5000;
         }
-        public string sendNotice(string token, string sMsg, int iNum)
+        public string sendNotice(string token, string sMsg, int iBadge)
         {
             Notification notification = new Notification(token);
             notification.Payload.Alert.Body = sMsg;
             notification.Payload.Sound = "default";
-            notification.Payload.Badge = iNum;
+            notification.Payload.Badge = iBadge;
             // A true result only means the notification was queued, not that it was delivered.
             if (service.QueueNotification(notification))
             {

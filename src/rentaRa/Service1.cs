@@ -387,17 +387,17 @@ namespace rentaRa
             String sHtmlContent = oJMessage.HTMLBody;
             if(sHtmlContent != null)
             {
-                int iHtmlTemp = sHtmlContent.IndexOf("<body");
-                if (iHtmlTemp < 0)
-                    iHtmlTemp = sHtmlContent.IndexOf("<BODY");
-                if (iHtmlTemp > 0)
+                int iHtmlStart = sHtmlContent.IndexOf("<body");
+                if (iHtmlStart < 0)
+                    iHtmlStart = sHtmlContent.IndexOf("<BODY");
+                if (iHtmlStart > 0)
                 {
-                    iHtmlTemp = sHtmlContent.IndexOf('>', iHtmlTemp);
-                    iHtmlTemp++;
+                    iHtmlStart = sHtmlContent.IndexOf('>', iHtmlStart);
+                    iHtmlStart++;
                     int iHtmlEnd = sHtmlContent.IndexOf("</body>");
                     if (iHtmlEnd < 0)
                         iHtmlEnd = sHtmlContent.IndexOf("</BODY>");
-                    rsMessageX.Fields["contentX"].Value = (iHtmlEnd > iHtmlTemp ? sHtmlContent.Substring(iHtmlTemp, iHtmlEnd - iHtmlTemp) : sHtmlContent.Substring(iHtmlTemp));
+                    rsMessageX.Fields["contentX"].Value = (iHtmlEnd > iHtmlStart ? sHtmlContent.Substring(iHtmlStart, iHtmlEnd - iHtmlStart) : sHtmlContent.Substring(iHtmlStart));
                 }
                 else
                 {
